@@ -292,8 +292,7 @@ namespace CustomerProgram
         /// <param name="printFailVactors">是否打印Fail向量信息</param>
         private void RunPattern(string patternName, out SiteDouble patResult, bool printFailVactors = false, long printMaxLine = 0)
         {
-            // A new result is created first so callers always get a non-null patResult, even when
-            // the run throws.
+            // A new result is created first, so patResult is never null.
             patResult = new SiteDouble();
 
             try
@@ -306,6 +305,7 @@ namespace CustomerProgram
             catch (Exception ex)
             {
                 MessageBox.Show("Exception occurred in RunPattern function:\r\n" + ex.Message);
+                throw;
             }
         }
         #endregion
@@ -448,12 +448,12 @@ namespace CustomerProgram
                 if (Current.SitesInfo.ActiveSites.Count == 0) { return TEST.PASS; }
 
                 //IVREF
-                Ins.Dps.Dps.Pins("VREF1").CurrentRange._250uA();
-                Ins.Dps.Dps.Pins("VREF1").CurrentClamp(forceCurrent, -forceCurrent);
-                Ins.Dps.Dps.Pins("VREF1").SetVoltage(-2);
-                Ins.Dps.Dps.Pins("VREF1").Gate.On();
-                Ins.Dps.Dps.Pins("VREF1").Connect();
-                Ins.Dps.Dps.Pins("VREF1").Mode.FVMV();
+                Ins.Dps.Dps.Pins(VREF).CurrentRange._250uA();
+                Ins.Dps.Dps.Pins(VREF).CurrentClamp(forceCurrent, -forceCurrent);
+                Ins.Dps.Dps.Pins(VREF).SetVoltage(-2);
+                Ins.Dps.Dps.Pins(VREF).Gate.On();
+                Ins.Dps.Dps.Pins(VREF).Connect();
+                Ins.Dps.Dps.Pins(VREF).Mode.FVMV();
 
                 List<PinsData> GetMeasVoltage_List = new List<PinsData>();
 
@@ -787,9 +787,9 @@ namespace CustomerProgram
                     return TEST.PASS;
                 }
 
-                Ins.Dps.Dps.Pins("VCC,VREF1").SetVoltage(0);
-                Ins.Dps.Dps.Pins("VCC,VREF1").Disconnect();
-                Ins.Dps.Dps.Pins("VCC,VREF1").Gate.Off();
+                Ins.Dps.Dps.Pins("VCC," + VREF).SetVoltage(0);
+                Ins.Dps.Dps.Pins("VCC," + VREF).Disconnect();
+                Ins.Dps.Dps.Pins("VCC," + VREF).Gate.Off();
                 Site.Hardware.Hardware.Wait(2);
 
                 return TEST.PASS;
@@ -928,9 +928,8 @@ namespace CustomerProgram
                 Ins.Dps.Dps.Pins("VOUT_DPS_3RD,VOUTS_DPS").Result(ref _3rdFsv, 1, 0, 10);
                 GetMeasVoltage_VREF1.Add(_3rdFsv);
 
-                // Unlike the other stages, no settle wait follows these relay changes before the
-                // read.
                 Ins.UDB.UDB.Pins(K_VOUT_Group1).On(); Ins.UDB.UDB.Pins(K_VOUT_Group2).On(); Ins.UDB.UDB.Pins(K_VOUT_Group3).On();
+                Site.Hardware.Hardware.Wait(2);
                 PinsData _4thFsv = new PinsData();
                 Ins.Dps.Dps.Pins("VOUT_DPS_4TH").Result(ref _4thFsv, 1, 0, 10);
                 GetMeasVoltage_VREF1.Add(_4thFsv);
@@ -953,8 +952,8 @@ namespace CustomerProgram
                 Ins.Dps.Dps.Pins("VOUT_DPS_1ST").Result(ref _1stLsv, 1, 0, 10);
                 GetMeasVoltage_VREF2.Add(_1stLsv);
 
-                // No settle wait after this relay change before reading.
                 Ins.UDB.UDB.Pins(K_VOUT_Group1).Off(); Ins.UDB.UDB.Pins(K_VOUT_Group2).On(); Ins.UDB.UDB.Pins(K_VOUT_Group3).On();
+                Site.Hardware.Hardware.Wait(2);
                 PinsData _2ndLsv = new PinsData();
                 Ins.Dps.Dps.Pins("VOUT_DPS_2ND").Result(ref _2ndLsv, 1, 0, 10);
                 GetMeasVoltage_VREF2.Add(_2ndLsv);
@@ -2018,9 +2017,8 @@ namespace CustomerProgram
                 }
 
                 #region surface data to csv, and manage
-                // Every parallel body opens the same file path, so with more than one site these
-                // writers contend for one file.
-                System.IO.StreamWriter vout_2 = new System.IO.StreamWriter(@"C:\SITE\RampData.csv");
+                // Each parallel body writes its own files, named by its site.
+                System.IO.StreamWriter vout_2 = new System.IO.StreamWriter(@"C:\SITE\RampData_" + item + ".csv");
                 vout_2.WriteLine("Index,VOUT1_Ramp");
                 for (var m = 0; m < capturedData.Length; m++)
                 {
@@ -2086,7 +2084,7 @@ namespace CustomerProgram
                 }
 
                 InlAfterCHange.Data = indexAverage;
-                StreamWriter vout_4 = new StreamWriter(@"C:\SITE\selectedData.csv");
+                StreamWriter vout_4 = new StreamWriter(@"C:\SITE\selectedData_" + item + ".csv");
                 vout_4.WriteLine("Index,VOUT");
                 for (int i = 0; i < InlAfterCHange.Data.Length; i++)
                 {
@@ -2109,7 +2107,7 @@ namespace CustomerProgram
                 // Ideal ramp from the fit: starts at offset and rises by gain*lsb per code, the
                 // same length as the selected data.
                 dacIdealWave.Data = dacIdealWave.CreateRamp(offset, gain * span / (INLafterSelect.SampleSize - 1), INLafterSelect.SampleSize); // creation of ideal wave
-                StreamWriter vout_5 = new StreamWriter(@"C:\SITE\INL_1.csv");
+                StreamWriter vout_5 = new StreamWriter(@"C:\SITE\INL_1_" + item + ".csv");
                 vout_5.WriteLine("Index,VOUT1_INL");
                 for (int i = 0; i < INLafterSelect.Data.Length; i++)
                 {
@@ -2133,14 +2131,14 @@ namespace CustomerProgram
                 // DNL is the code-to-code change of the INL error, one element shorter than
                 // INLerror.
                 DNLafterSelect = INLerror.Differentiate;
-                StreamWriter vout_3 = new StreamWriter(@"C:\SITE\INL_2.csv");
+                StreamWriter vout_3 = new StreamWriter(@"C:\SITE\INL_2_" + item + ".csv");
                 vout_3.WriteLine("Index,VOUT1_INL");
                 for (int i = 0; i < INLerror.Data.Length; i++)
                 {
                     vout_3.WriteLine(i + "," + INLerror.Data[i] / lsb + ",");
                 }
                 vout_3.Close();
-                StreamWriter vout_6 = new StreamWriter(@"C:\SITE\DNL_2.csv");
+                StreamWriter vout_6 = new StreamWriter(@"C:\SITE\DNL_2_" + item + ".csv");
                 vout_6.WriteLine("Index,VOUT1_DNL");
                 for (int i = 0; i < DNLafterSelect.Data.Length; i++)
                 {

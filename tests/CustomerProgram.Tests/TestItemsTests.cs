@@ -109,6 +109,14 @@ namespace CustomerProgram.Tests
                 "Wait 2", "Ppmu " + io + "Result 1 0 10", "Ppmu " + io + "SetCurrent 0", "Ppmu " + io + "Gate.Off", "Ppmu " + io + "Disconnect" },
                 Bench.Commands.Skip(start).Take(12));
             Assert.Contains("Ppmu VOUT_IO SetCurrent -0.0001", Bench.Commands);
+
+            // Every supply read for IVCC and IVREF is first set up for the -2 V clamp-diode reading.
+            foreach (string setup in new[] { "CurrentRange._250uA", "CurrentClamp 0.0002 -0.0002", "SetVoltage -2", "Mode.FVMV" })
+            {
+                string[] pinsSetUp = Bench.Commands.Where(c => c.StartsWith("Dps ") && c.EndsWith(" " + setup))
+                    .SelectMany(c => c.Split(' ')[1].Split(',')).SelectMany(p => Bench.PinMap.TryGetValue(p, out string[] members) ? members : new[] { p }).ToArray();
+                Assert.Equal(new[] { "VCC" }.Concat(Vref), pinsSetUp);
+            }
         }
 
         [Theory]
@@ -178,14 +186,17 @@ namespace CustomerProgram.Tests
         }
 
         // A 12-bit ramp on VOUT1_DPS, 50 samples a code after 2364 lead-in samples, shifted by
-        // shift on codes fromCode..toCode-1 (on one sample of each, or on all where sample is -1).
+        // shift on codes fromCode..toCode-1 (on one sample of each, or on all where sample is -1),
+        // on sites 0..sites-1.
         [Theory]
         [InlineData(2000, 4096, -1, 0.5 * Lsb, 0.50, 0.25, 0.02)] // a step of 0.5 LSB
+        [InlineData(2000, 4096, -1, 0.5 * Lsb, 0.50, 0.25, 0.02, 2)] // two sites analysed at once
         [InlineData(510, 511, 40, -0.005, 0, 0, 0.01)] // in a rejection window: the low sample is dropped
         [InlineData(600, 601, 40, -0.005, 0.26, 0.26, 0.02)] // outside the windows: it lowers the code
         [InlineData(3000, 3001, -1, -2 * Lsb, 0, 0, 0.01)] // non-monotonic: replaced by the ideal point
-        public void Func_LogsDnlThenInlOfTheCapturedRamp(int fromCode, int toCode, int sample, double shift, double dnl, double inl, double tolerance)
+        public void Func_LogsDnlThenInlOfTheCapturedRamp(int fromCode, int toCode, int sample, double shift, double dnl, double inl, double tolerance, int sites = 1)
         {
+            SitesInfo.ActiveSites = Enumerable.Range(0, sites).Select(n => new SiteModel { Index = n }).ToList();
             var ramp = new double[2364 + 4096 * 50];
             for (int i = 2364; i < ramp.Length; i++) ramp[i] = (i - 2364) / 50 * Lsb;
             for (int code = fromCode; code < toCode; code++)
@@ -194,8 +205,9 @@ namespace CustomerProgram.Tests
             }
             Bench.Readings["VOUT1_DPS"] = ramp;
             Assert.Equal(TEST.PASS, Run("FLOW_FUNC"));
-            Assert.Equal(dnl, Value(Log(1).Single()), tolerance);
-            Assert.Equal(inl, Value(Log(2).Single()), tolerance);
+            Assert.Equal(sites, Log(1).Length);
+            Assert.All(Log(1), line => Assert.Equal(dnl, Value(line), tolerance));
+            Assert.All(Log(2), line => Assert.Equal(inl, Value(line), tolerance));
         }
 
         [Theory]
