@@ -47,7 +47,7 @@ namespace Tester
         }
 
         /// <summary>A comma list of groups and pins, groups expanded to their pins in order.</summary>
-        internal static string[] Expand(string pins)
+        public static string[] Expand(string pins)
         {
             return pins.Split(',').Select(p => p.Trim()).SelectMany(p => PinMap.TryGetValue(p, out string[] members) ? members : new[] { p }).ToArray();
         }

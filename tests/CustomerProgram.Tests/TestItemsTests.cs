@@ -114,7 +114,7 @@ namespace CustomerProgram.Tests
             foreach (string setup in new[] { "CurrentRange._250uA", "CurrentClamp 0.0002 -0.0002", "SetVoltage -2", "Mode.FVMV" })
             {
                 string[] pinsSetUp = Bench.Commands.Where(c => c.StartsWith("Dps ") && c.EndsWith(" " + setup))
-                    .SelectMany(c => c.Split(' ')[1].Split(',')).SelectMany(p => Bench.PinMap.TryGetValue(p, out string[] members) ? members : new[] { p }).ToArray();
+                    .SelectMany(c => Bench.Expand(c.Split(' ')[1])).ToArray();
                 Assert.Equal(new[] { "VCC" }.Concat(Vref), pinsSetUp);
             }
         }
