@@ -1765,13 +1765,13 @@ namespace CustomerProgram
                 }
                 vout.Close();
 
-                int vCcPs = 50;
-                int sampleSpeed = 12;
-                double Vcm = 5;
-                int starLiensI = 2364;
+                int samplePerStep = 50;
+                int dacBit = 12;
+                double vrefVoltage = 5;
+                int skipLines = 2364;
 
                 // Only the first channel (Item[0]) is analysed for INL/DNL.
-                DAC_Static_DSP(fullPinsData.Item[0], sampleSpeed, vCcPs, Vcm, out SiteDouble INLs, out SiteDouble DNLs, starLiensI);
+                DAC_Static_DSP(fullPinsData.Item[0], dacBit, samplePerStep, vrefVoltage, out SiteDouble INLs, out SiteDouble DNLs, skipLines);
 
                 sys.Result.TestLimit(DNLs, 0, 0, 0, "");
                 sys.Result.TestLimit(INLs, 0, 0, 0, "");
@@ -1991,9 +1991,9 @@ namespace CustomerProgram
         /// <summary>
         /// Per-site static linearity from one captured ramp. Each DAC code is held for
         /// samplePerStep samples, so the capture must hold at least skipLines + 2^dacBit *
-        /// samplePerStep samples or the copy loop throws. Note the caller passes sampleSpeed as
-        /// dacBit and vCcPs as samplePerStep: with 12 and 50 that is 4096 codes * 50 = 204800
-        /// samples, which plus 2364 skipped fits inside the 208800 captured.
+        /// samplePerStep samples or the copy loop throws. FLOW_FUNC passes 12 bits and 50
+        /// samples a step: 4096 codes * 50 = 204800 samples, which plus 2364 skipped fits inside
+        /// the 208800 captured.
         /// </summary>
         public void DAC_Static_DSP(PinData capDatas, int dacBit, int samplePerStep, double vrefVoltage, out SiteDouble INLs, out SiteDouble DNLs, int skipLines)
         {
