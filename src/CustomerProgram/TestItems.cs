@@ -2050,14 +2050,14 @@ namespace CustomerProgram
                 int clustering = 0;
                 for (int cnt_1 = 0; cnt_1 < indexAverage.Length; cnt_1++)
                 {
-                    for (int cnt_2 = (int)ppsSkips; cnt_2 < (int)ppsTakes; cnt_2++)
+                    for (int cnt_2 = ppsSkips; cnt_2 < ppsTakes; cnt_2++)
                     {
-                        tempSum[cnt_2 - (int)ppsSkips] = capturedData[samplePerStep * cnt_1 + cnt_2];
+                        tempSum[cnt_2 - ppsSkips] = capturedData[samplePerStep * cnt_1 + cnt_2];
                         segmentDpoints[cnt_1] = segmentDpoints[cnt_1] + capturedData[samplePerStep * cnt_1 + cnt_2];
                     }
-                    indexAverage[cnt_1] = segmentDpoints[cnt_1] / ((int)ppsTakes - (int)ppsSkips);
+                    indexAverage[cnt_1] = segmentDpoints[cnt_1] / (ppsTakes - ppsSkips);
 
-                    for (int nn = 0; nn < (int)ppsTakes - (int)ppsSkips; nn++)
+                    for (int nn = 0; nn < ppsTakes - ppsSkips; nn++)
                     {
                         // Inside four fixed code windows (501-519, 1012-1034, 2037-2058,
                         // 3060-3081), samples more than 1 mV below the step mean are dropped from
@@ -2075,7 +2075,7 @@ namespace CustomerProgram
                     // zero and yield NaN or infinity.
                     if (clustering > 0)
                     {
-                        indexAverage[cnt_1] = segmentDpoints[cnt_1] / ((int)ppsTakes - (int)ppsSkips - clustering);
+                        indexAverage[cnt_1] = segmentDpoints[cnt_1] / (ppsTakes - ppsSkips - clustering);
                         // clustering is reset only when it was used, so it always starts each code
                         // at zero.
                         clustering = 0;
