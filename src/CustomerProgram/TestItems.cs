@@ -506,10 +506,9 @@ namespace CustomerProgram
                 App.Template.TemplateDps.ApplyVoltage(VREF, 3.3, 0.0025, 3, RelayMode.FVMIClamp);
                 Ins.UDB.UDB.Pins("K_REF").On();
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
-                Ins.IO.Ppmu.Pins(pinCapt).SetVoltage(0);
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).SetVoltage(0);
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 Ins.Dps.Dps.Pins("VOUT_DPS").Disconnect();
@@ -561,10 +560,9 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins("K_REF").On();
                 App.Template.TemplateDps.ApplyVoltage(VREF, 5, 0.025, 3, RelayMode.FVMIClamp);
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
-                Ins.IO.Ppmu.Pins(pinCapt).SetVoltage(0);
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).SetVoltage(0);
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 Ins.Dps.Dps.Pins("VOUT_DPS").Disconnect();
@@ -1029,8 +1027,8 @@ namespace CustomerProgram
         #region FLOW_VOUT, new voltage array measument covered 2022086
         /// <summary>
         /// The relay state picks which channel set the VOUT DPS reads. All four variants switch
-        /// K1/K2/K3 off again afterwards; note allPins is the literal "K1,K2,K3", not the
-        /// parameters passed in.
+        /// K1/K2/K3 off again afterwards; note the relays switched off are the literal
+        /// "K1,K2,K3", not the parameters passed in.
         /// </summary>
         private void GetDPSVoltage_VOUT_Group1(string K1, string K2, string K3, string VoutPins, out PinsData measVoltage)
         {
@@ -1040,8 +1038,7 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins(K1).Off(); Ins.UDB.UDB.Pins(K2).Off(); Ins.UDB.UDB.Pins(K3).Off();
                 Site.Hardware.Hardware.Wait(10);
                 Ins.Dps.Dps.Pins(VoutPins).GetResult(ref measVoltage);
-                string allPins = "K1,K2,K3";
-                Ins.UDB.UDB.Pins(allPins).Off();
+                Ins.UDB.UDB.Pins("K1,K2,K3").Off();
                 Site.Hardware.Hardware.Wait(2);
             }
             catch (Exception ex)
@@ -1058,8 +1055,7 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins(K1).Off(); Ins.UDB.UDB.Pins(K2).On(); Ins.UDB.UDB.Pins(K3).On();
                 Site.Hardware.Hardware.Wait(2);
                 Ins.Dps.Dps.Pins(VoutPins).GetResult(ref measVoltage);
-                string allPins = "K1,K2,K3";
-                Ins.UDB.UDB.Pins(allPins).Off();
+                Ins.UDB.UDB.Pins("K1,K2,K3").Off();
             }
             catch (Exception ex)
             {
@@ -1074,8 +1070,7 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins(K1).On(); Ins.UDB.UDB.Pins(K2).Off(); Ins.UDB.UDB.Pins(K3).Off();
                 Site.Hardware.Hardware.Wait(2);
                 Ins.Dps.Dps.Pins(VoutPins).GetResult(ref measVoltage);
-                string allPins = "K1,K2,K3";
-                Ins.UDB.UDB.Pins(allPins).Off();
+                Ins.UDB.UDB.Pins("K1,K2,K3").Off();
             }
             catch (Exception ex)
             {
@@ -1090,8 +1085,7 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins(K1).On(); Ins.UDB.UDB.Pins(K2).On(); Ins.UDB.UDB.Pins(K3).On();
                 Site.Hardware.Hardware.Wait(2);
                 Ins.Dps.Dps.Pins(VoutPins).GetResult(ref measVoltage);
-                string allPins = "K1,K2,K3";
-                Ins.UDB.UDB.Pins(allPins).Off();
+                Ins.UDB.UDB.Pins("K1,K2,K3").Off();
             }
             catch (Exception ex)
             {
@@ -1630,9 +1624,8 @@ namespace CustomerProgram
                 App.Template.TemplateDps.ApplyVoltage(VREF, 5, 0.0025, 3, RelayMode.FVMIClamp);
                 Ins.UDB.UDB.Pins("K_REF").On();
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 Ins.Dps.Dps.Pins("VOUT_DPS").Disconnect();
@@ -1717,10 +1710,9 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins("K_REF").On(); // interface Vref
 
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
 
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 Ins.Dps.Dps.Pins("VOUT_DPS").Disconnect();
@@ -1733,7 +1725,7 @@ namespace CustomerProgram
                 // With 12-bit codes at 50 samples each plus 2364 lead-in samples this covers
                 // 206964 samples, leaving some margin for DAC_Static_DSP.
                 int capturedSampleSize = 208800;
-                string onChannel = ("VOUT_DPS_1ST");
+                string onChannel = "VOUT_DPS_1ST";
                 Ins.UDB.UDB.Pins(K_VOUT_Group1).Off(); Ins.UDB.UDB.Pins(K_VOUT_Group2).Off(); Ins.UDB.UDB.Pins(K_VOUT_Group3).Off();
                 Site.Hardware.Hardware.Wait(2);
                 PinsData fullPinsData = new PinsData();
@@ -1808,9 +1800,8 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins("K_REF").On(); // interface Vref
 
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
 
@@ -1862,10 +1853,9 @@ namespace CustomerProgram
                                 // (VOUT22) and bit 21 is VOUT1.
                                 if (((int)capturedData.SiteArrayValue[(int)i][j] >> k & 0x1) == 1)
                                 {
-                                    double valueOut = j;
-                                    if (valueOut * 40e-9 < fullPinsData.Item[21 - k].SiteValue[(int)i])
+                                    if (j * 40e-9 < fullPinsData.Item[21 - k].SiteValue[(int)i])
                                     {
-                                        fullPinsData.Item[21 - k].SiteValue[(int)i] = valueOut * 40e-9;
+                                        fullPinsData.Item[21 - k].SiteValue[(int)i] = j * 40e-9;
                                     }
                                 }
                             }
@@ -1913,9 +1903,8 @@ namespace CustomerProgram
                 Ins.UDB.UDB.Pins("K_REF").On(); // interface Vref
 
                 Site.Hardware.Hardware.Wait(2);
-                string pinCapt = pinname;
-                Ins.IO.Ppmu.Pins(pinCapt).Disconnect();
-                Ins.IO.Ppmu.Pins(pinCapt).Gate.Off();
+                Ins.IO.Ppmu.Pins(pinname).Disconnect();
+                Ins.IO.Ppmu.Pins(pinname).Gate.Off();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Disconnect();
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 // Only used for a 22-pin-shaped PinsData; the values are replaced by the timing
@@ -1964,10 +1953,9 @@ namespace CustomerProgram
                             {
                                 if (((int)capturedData.SiteArrayValue[(int)i][j] >> k & 0x1) == 1)
                                 {
-                                    double valueOut = j;
-                                    if (valueOut * 40e-9 < fullPinsData.Item[21 - k].SiteValue[(int)i])
+                                    if (j * 40e-9 < fullPinsData.Item[21 - k].SiteValue[(int)i])
                                     {
-                                        fullPinsData.Item[21 - k].SiteValue[(int)i] = valueOut * 40e-9;
+                                        fullPinsData.Item[21 - k].SiteValue[(int)i] = j * 40e-9;
                                     }
                                 }
                             }
