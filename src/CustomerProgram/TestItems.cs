@@ -2034,13 +2034,13 @@ namespace CustomerProgram
                 // the read spills into the next code.
                 int ppsSkips = 30;
                 int ppsTakes = 50;
-                double[] tempSum = new double[ppsTakes - ppsSkips];
-                int clustering = 0;
+                double[] stepSamples = new double[ppsTakes - ppsSkips];
+                int rejectedCount = 0;
                 for (int cnt_1 = 0; cnt_1 < indexAverage.Length; cnt_1++)
                 {
                     for (int cnt_2 = ppsSkips; cnt_2 < ppsTakes; cnt_2++)
                     {
-                        tempSum[cnt_2 - ppsSkips] = capturedData[samplePerStep * cnt_1 + cnt_2];
+                        stepSamples[cnt_2 - ppsSkips] = capturedData[samplePerStep * cnt_1 + cnt_2];
                         segmentDpoints[cnt_1] = segmentDpoints[cnt_1] + capturedData[samplePerStep * cnt_1 + cnt_2];
                     }
                     indexAverage[cnt_1] = segmentDpoints[cnt_1] / (ppsTakes - ppsSkips);
@@ -2052,21 +2052,21 @@ namespace CustomerProgram
                         // the average. Outside those windows no sample is rejected. Note & and |
                         // here are non-short-circuit logical operators with & binding tighter than
                         // ||, so the window test groups as intended.
-                        if (tempSum[nn] - indexAverage[cnt_1] < -0.001 & (cnt_1 > 500 & cnt_1 < 520 || cnt_1 > 1011 & cnt_1 < 1035 || cnt_1 > 2036 & cnt_1 < 2059 || cnt_1 > 3059 & cnt_1 < 3082))
+                        if (stepSamples[nn] - indexAverage[cnt_1] < -0.001 & (cnt_1 > 500 & cnt_1 < 520 || cnt_1 > 1011 & cnt_1 < 1035 || cnt_1 > 2036 & cnt_1 < 2059 || cnt_1 > 3059 & cnt_1 < 3082))
                         {
-                            clustering = clustering + 1;
-                            segmentDpoints[cnt_1] = segmentDpoints[cnt_1] - tempSum[nn];
+                            rejectedCount = rejectedCount + 1;
+                            segmentDpoints[cnt_1] = segmentDpoints[cnt_1] - stepSamples[nn];
                         }
                     }
                     // Re-average over the kept samples only, e.g. 20 samples with 3 rejected
                     // divides by 17. If every sample of a step were rejected this would divide by
                     // zero and yield NaN or infinity.
-                    if (clustering > 0)
+                    if (rejectedCount > 0)
                     {
-                        indexAverage[cnt_1] = segmentDpoints[cnt_1] / (ppsTakes - ppsSkips - clustering);
-                        // clustering is reset only when it was used, so it always starts each code
+                        indexAverage[cnt_1] = segmentDpoints[cnt_1] / (ppsTakes - ppsSkips - rejectedCount);
+                        // rejectedCount is reset only when it was used, so it always starts each code
                         // at zero.
-                        clustering = 0;
+                        rejectedCount = 0;
                     }
 
                 }
@@ -2174,14 +2174,14 @@ namespace CustomerProgram
             double sumT, sumV, sumT2, sumTV;
             int sampleSize;
             DSPWave dacIdealWave = new DSPWave(); // ideal line
-            DSPWave squareVsqrt = new DSPWave();
+            DSPWave abscissa = new DSPWave();
 
             sampleSize = capSamples.SampleSize;
-            squareVsqrt.Data = dacIdealWave.CreateRamp(0, fsr / (sampleSize - 1), sampleSize); // ideal line
-            sumT = squareVsqrt.CalcSum();
+            abscissa.Data = dacIdealWave.CreateRamp(0, fsr / (sampleSize - 1), sampleSize); // ideal line
+            sumT = abscissa.CalcSum();
             sumV = capSamples.CalcSum();
-            sumT2 = squareVsqrt.Square.CalcSum();
-            sumTV = squareVsqrt.Multiply(capSamples).CalcSum();
+            sumT2 = abscissa.Square.CalcSum();
+            sumTV = abscissa.Multiply(capSamples).CalcSum();
             // Standard slope formula: (n*Σtv - Σt*Σv) / (n*Σt² - (Σt)²).
             gain = (sampleSize * sumTV - sumT * sumV) / (sampleSize * sumT2 - sumT * sumT);
             // Intercept = mean(v) - gain*mean(t).
