@@ -636,33 +636,33 @@ namespace CustomerProgram
                 RunPattern(patWccTest, out SiteDouble patWccResult, true, 10);
                 Site.Hardware.Hardware.Wait(2);
 
-                List<PinsData> GetMeasVoltage_VREF = new List<PinsData>();
-                List<PinsData> GetMeasVoltage_VREF_1 = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF_1 = new List<PinsData>();
 
-                GetDpsCurrent("K18", "VREF1", out PinsData measVoltage_0);
-                GetMeasVoltage_VREF.Add(measVoltage_0);
-                GetDpsCurrent("K19", "VREF2", out PinsData measVoltage_1);
-                GetMeasVoltage_VREF.Add(measVoltage_1);
-                GetDpsCurrent("K20", "VREF3", out PinsData measVoltage_2);
-                GetMeasVoltage_VREF.Add(measVoltage_2);
-                GetDpsCurrent("K21", "VREF4", out PinsData measVoltage_3);
-                GetMeasVoltage_VREF.Add(measVoltage_3);
+                GetDpsCurrent("K18", "VREF1", out PinsData measCurrent_0);
+                GetMeasCurrent_VREF.Add(measCurrent_0);
+                GetDpsCurrent("K19", "VREF2", out PinsData measCurrent_1);
+                GetMeasCurrent_VREF.Add(measCurrent_1);
+                GetDpsCurrent("K20", "VREF3", out PinsData measCurrent_2);
+                GetMeasCurrent_VREF.Add(measCurrent_2);
+                GetDpsCurrent("K21", "VREF4", out PinsData measCurrent_3);
+                GetMeasCurrent_VREF.Add(measCurrent_3);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF, out PinsData ivrefValue1);
+                MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
                 sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
                 }
 
-                GetDpsCurrent("K22", "VREF5", out PinsData measVoltage_4);
-                GetMeasVoltage_VREF_1.Add(measVoltage_4);
-                GetDpsCurrent("K23", "VREF6", out PinsData measVoltage_5);
-                GetMeasVoltage_VREF_1.Add(measVoltage_5);
+                GetDpsCurrent("K22", "VREF5", out PinsData measCurrent_4);
+                GetMeasCurrent_VREF_1.Add(measCurrent_4);
+                GetDpsCurrent("K23", "VREF6", out PinsData measCurrent_5);
+                GetMeasCurrent_VREF_1.Add(measCurrent_5);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF_1, out PinsData ivrefValue2);
+                MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
                 sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
@@ -711,33 +711,33 @@ namespace CustomerProgram
                 RunPattern(patWccTest, out SiteDouble patWccResult, true, 10);
                 Site.Hardware.Hardware.Wait(2);
 
-                List<PinsData> GetMeasVoltage_VREF = new List<PinsData>();
-                List<PinsData> GetMeasVoltage_VREF_1 = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF_1 = new List<PinsData>();
 
-                GetDpsCurrent("K18", "VREF1", out PinsData measVoltage_0);
-                GetMeasVoltage_VREF.Add(measVoltage_0);
-                GetDpsCurrent("K19", "VREF2", out PinsData measVoltage_1);
-                GetMeasVoltage_VREF.Add(measVoltage_1);
-                GetDpsCurrent("K20", "VREF3", out PinsData measVoltage_2);
-                GetMeasVoltage_VREF.Add(measVoltage_2);
-                GetDpsCurrent("K21", "VREF4", out PinsData measVoltage_3);
-                GetMeasVoltage_VREF.Add(measVoltage_3);
+                GetDpsCurrent("K18", "VREF1", out PinsData measCurrent_0);
+                GetMeasCurrent_VREF.Add(measCurrent_0);
+                GetDpsCurrent("K19", "VREF2", out PinsData measCurrent_1);
+                GetMeasCurrent_VREF.Add(measCurrent_1);
+                GetDpsCurrent("K20", "VREF3", out PinsData measCurrent_2);
+                GetMeasCurrent_VREF.Add(measCurrent_2);
+                GetDpsCurrent("K21", "VREF4", out PinsData measCurrent_3);
+                GetMeasCurrent_VREF.Add(measCurrent_3);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF, out PinsData ivrefValue1);
+                MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
                 sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
                 }
 
-                GetDpsCurrent("K22", "VREF5", out PinsData measVoltage_4);
-                GetMeasVoltage_VREF_1.Add(measVoltage_4);
-                GetDpsCurrent("K23", "VREF6", out PinsData measVoltage_5);
-                GetMeasVoltage_VREF_1.Add(measVoltage_5);
+                GetDpsCurrent("K22", "VREF5", out PinsData measCurrent_4);
+                GetMeasCurrent_VREF_1.Add(measCurrent_4);
+                GetDpsCurrent("K23", "VREF6", out PinsData measCurrent_5);
+                GetMeasCurrent_VREF_1.Add(measCurrent_5);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF_1, out PinsData ivrefValue2);
+                MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
                 sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
@@ -821,20 +821,20 @@ namespace CustomerProgram
                 Ins.IO.Ppmu.Pins("VOUT_IO").Gate.Off();
                 Site.Hardware.Hardware.Wait(5);
 
-                List<PinsData> GetMeasVoltage_VREF = new List<PinsData>();
-                List<PinsData> GetMeasVoltage_VREF_1 = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF = new List<PinsData>();
+                List<PinsData> GetMeasCurrent_VREF_1 = new List<PinsData>();
 
-                GetDpsCurrent("K18", "VREF1", out PinsData measVoltage_0);
-                GetMeasVoltage_VREF.Add(measVoltage_0);
-                GetDpsCurrent("K19", "VREF2", out PinsData measVoltage_1);
-                GetMeasVoltage_VREF.Add(measVoltage_1);
-                GetDpsCurrent("K20", "VREF3", out PinsData measVoltage_2);
-                GetMeasVoltage_VREF.Add(measVoltage_2);
-                GetDpsCurrent("K21", "VREF4", out PinsData measVoltage_3);
-                GetMeasVoltage_VREF.Add(measVoltage_3);
+                GetDpsCurrent("K18", "VREF1", out PinsData measCurrent_0);
+                GetMeasCurrent_VREF.Add(measCurrent_0);
+                GetDpsCurrent("K19", "VREF2", out PinsData measCurrent_1);
+                GetMeasCurrent_VREF.Add(measCurrent_1);
+                GetDpsCurrent("K20", "VREF3", out PinsData measCurrent_2);
+                GetMeasCurrent_VREF.Add(measCurrent_2);
+                GetDpsCurrent("K21", "VREF4", out PinsData measCurrent_3);
+                GetMeasCurrent_VREF.Add(measCurrent_3);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF, out PinsData ivrefValue1);
+                MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
                 sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
 
                 if (Current.SitesInfo.ActiveSites.Count == 0)
@@ -842,13 +842,13 @@ namespace CustomerProgram
                     return TEST.PASS;
                 }
 
-                GetDpsCurrent("K22", "VREF5", out PinsData measVoltage_4);
-                GetMeasVoltage_VREF_1.Add(measVoltage_4);
-                GetDpsCurrent("K23", "VREF6", out PinsData measVoltage_5);
-                GetMeasVoltage_VREF_1.Add(measVoltage_5);
+                GetDpsCurrent("K22", "VREF5", out PinsData measCurrent_4);
+                GetMeasCurrent_VREF_1.Add(measCurrent_4);
+                GetDpsCurrent("K23", "VREF6", out PinsData measCurrent_5);
+                GetMeasCurrent_VREF_1.Add(measCurrent_5);
                 Site.Hardware.Hardware.Wait(2);
 
-                MergePinsData_AllPins(GetMeasVoltage_VREF_1, out PinsData ivrefValue2);
+                MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
                 sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
