@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Site;
-using sys = Site;
 using Current;
 using App;
 using System.Data;
@@ -418,7 +417,7 @@ namespace CustomerProgram
                 App.Template.TemplateDps.ApplyVoltage(VCC, 0, 0.5, 3, RelayMode.FVMIClamp);
                 App.Template.TemplatePpmu.OS("DOUT,SYNC,SCK,CKOUT,LDO_O,DIN", Customerdata.Force, out PinsData VCC_OPEN_SHORT, 4, -1.5, 2);
                 App.Template.TemplateDps.Reset(VCC, 0.025, 3);
-                sys.Result.TestLimit(VCC_OPEN_SHORT, 0, 0, 0, "");
+                Site.Result.TestLimit(VCC_OPEN_SHORT, 0, 0, 0, "");
                 // Each TestLimit may bin failing sites out. When none are left the remaining steps
                 // are skipped and PASS is returned, because failing sites are already recorded.
                 if (Current.SitesInfo.ActiveSites.Count == 0) { return TEST.PASS; }
@@ -427,7 +426,7 @@ namespace CustomerProgram
                 App.Template.TemplateDps.ApplyVoltage(VCC, 0, 0.5, 3, RelayMode.FVMIClamp);
                 App.Template.TemplatePpmu.OS("VOUT_IO", Customerdata.Force, out PinsData VOUT_OPEN_SHORT, 0, -1.5, 2);
                 App.Template.TemplateDps.Reset(VCC, 0.025, 3);
-                sys.Result.TestLimit(VOUT_OPEN_SHORT, 0, 0, 0, "");
+                Site.Result.TestLimit(VOUT_OPEN_SHORT, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0) { return TEST.PASS; }
 
                 //IVCC
@@ -444,7 +443,7 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(100);
                 PinsData I_VCC = new PinsData();
                 Ins.Dps.Dps.Pins(VCC).GetResult(ref I_VCC, 8, 0, 10);
-                sys.Result.TestLimit(I_VCC, 0, 0, 0, "");
+                Site.Result.TestLimit(I_VCC, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0) { return TEST.PASS; }
 
                 //IVREF
@@ -482,7 +481,7 @@ namespace CustomerProgram
                 GetMeasVoltage_List.Add(measVoltage_6);
 
                 MergePinsData_AllPins(GetMeasVoltage_List, out PinsData IVREF);
-                sys.Result.TestLimit(IVREF, 0, 0, 0, "");
+                Site.Result.TestLimit(IVREF, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0) { return TEST.PASS; }
 
                 return TEST.PASS;
@@ -524,7 +523,7 @@ namespace CustomerProgram
                 PinsData __IccValue = new PinsData();
                 // The VCC current is read after the pattern has set the device state.
                 Ins.Dps.Dps.Pins(VCC).GetResult(ref __IccValue);
-                sys.Result.TestLimit(__IccValue, 0, 0, 0, "");
+                Site.Result.TestLimit(__IccValue, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -575,7 +574,7 @@ namespace CustomerProgram
                 RunPattern(patInIccTest, out SiteDouble patInIccResult, true, 10);
                 PinsData __IccValue = new PinsData();
                 Ins.Dps.Dps.Pins(VCC).GetResult(ref __IccValue);
-                sys.Result.TestLimit(__IccValue, 0, 0, 0, "");
+                Site.Result.TestLimit(__IccValue, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -650,7 +649,7 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
-                sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -663,14 +662,14 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
-                sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
                 }
 
                 GetDpsCurrent("K24", "VREFS", out PinsData ivrefValue3);
-                sys.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -725,7 +724,7 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
-                sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -738,14 +737,14 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
-                sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
                 }
 
                 GetDpsCurrent("K24", "VREFS", out PinsData ivrefValue3);
-                sys.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -779,7 +778,7 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
                 PinsData __IccValue = new PinsData();
                 Ins.Dps.Dps.Pins(VCC).GetResult(ref __IccValue);
-                sys.Result.TestLimit(__IccValue, 0, 0, 0, "");
+                Site.Result.TestLimit(__IccValue, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -835,7 +834,7 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF, out PinsData ivrefValue1);
-                sys.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue1, 0, 0, 0, "");
 
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
@@ -849,14 +848,14 @@ namespace CustomerProgram
                 Site.Hardware.Hardware.Wait(2);
 
                 MergePinsData_AllPins(GetMeasCurrent_VREF_1, out PinsData ivrefValue2);
-                sys.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue2, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
                 }
 
                 GetDpsCurrent("K24", "VREFS", out PinsData ivrefValue3);
-                sys.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
+                Site.Result.TestLimit(ivrefValue3, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -933,7 +932,7 @@ namespace CustomerProgram
                 GetMeasVoltage_VREF1.Add(_4thFsv);
 
                 MergePinsData_AllPins(GetMeasVoltage_VREF1, out PinsData _4SpltFSVs);
-                sys.Result.TestLimit(_4SpltFSVs, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SpltFSVs, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -969,7 +968,7 @@ namespace CustomerProgram
                 GetMeasVoltage_VREF2.Add(_4thLsv);
 
                 MergePinsData_AllPins(GetMeasVoltage_VREF2, out PinsData _4SpltLSVs);
-                sys.Result.TestLimit(_4SpltLSVs, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SpltLSVs, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1003,7 +1002,7 @@ namespace CustomerProgram
                 GetMeasVoltage_VREF3.Add(_4thHsv);
 
                 MergePinsData_AllPins(GetMeasVoltage_VREF3, out PinsData _4SpltHSVs);
-                sys.Result.TestLimit(_4SpltHSVs, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SpltHSVs, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1160,7 +1159,7 @@ namespace CustomerProgram
 
                 MergePinsData_AllPins(GetMeasVoltage_FSE_ZE, out PinsData FSE_EV);
                 Site.Hardware.Hardware.Wait(2);
-                sys.Result.TestLimit(FSE_EV, 0, 0, 0, "");
+                Site.Result.TestLimit(FSE_EV, 0, 0, 0, "");
 
                 #endregion FSE_ZCE
                 if (Current.SitesInfo.ActiveSites.Count == 0)
@@ -1271,7 +1270,7 @@ namespace CustomerProgram
                 GetMeasVoltage_VOUT_FSE.Add(VOUT_FSE_20);
 
                 MergePinsData_AllPins(GetMeasVoltage_VOUT_FSE, out PinsData VOUT_FS);
-                sys.Result.TestLimit(VOUT_FS, 0, 0, 0, "");
+                Site.Result.TestLimit(VOUT_FS, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1282,7 +1281,7 @@ namespace CustomerProgram
                 // and FSE_EV to list the same channels in the same order, which is why the FSE
                 // list below is added in the stage order of the first block.
                 PinsData DNL_INL = PinsDataExtensionMode.Mul(PinsDataExtensionMode.Div(PinsDataExtensionMode.Sub(PinsDataExtensionMode.Sub(VOUT_FS, Ideal), FSE_EV), Ideal), 100);
-                sys.Result.TestLimit(DNL_INL, 0, 0, 0, "");
+                Site.Result.TestLimit(DNL_INL, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1373,7 +1372,7 @@ namespace CustomerProgram
                 GetMeasVoltage_VOUT_ZCO.Add(ZCO_EVStage5);
 
                 MergePinsData_AllPins(GetMeasVoltage_VOUT_ZCO, out PinsData ZCO_EV);
-                sys.Result.TestLimit(ZCO_EV, 0, 0, 0, "");
+                Site.Result.TestLimit(ZCO_EV, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1464,7 +1463,7 @@ namespace CustomerProgram
                 GetMeasVoltage_FSV.Add(VOUT_FS_5);
                 MergePinsData_AllPins(GetMeasVoltage_FSV, out PinsData VOUT_FS);
 
-                sys.Result.TestLimit(VOUT_FS, 0, 0, 0, "");
+                Site.Result.TestLimit(VOUT_FS, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 { return TEST.PASS; }
 
@@ -1543,7 +1542,7 @@ namespace CustomerProgram
                 GetMeasVoltage_Short1.Add(tOpenShortVout5);
 
                 MergePinsData_AllPins(GetMeasVoltage_Short1, out PinsData _4SpltSV);
-                sys.Result.TestLimit(_4SpltSV, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SpltSV, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1593,7 +1592,7 @@ namespace CustomerProgram
                 GetMeasVoltage_Short3.Add(VrefhVout5);
 
                 MergePinsData_AllPins(GetMeasVoltage_Short3, out PinsData _4SpltSV1);
-                sys.Result.TestLimit(_4SpltSV1, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SpltSV1, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1664,7 +1663,7 @@ namespace CustomerProgram
                 GetMeasVoltage_SckFre.Add(voutS5);
 
                 MergePinsData_AllPins(GetMeasVoltage_SckFre, out PinsData _4SPLT);
-                sys.Result.TestLimit(_4SPLT, 0, 0, 0, "");
+                Site.Result.TestLimit(_4SPLT, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 {
                     return TEST.PASS;
@@ -1765,8 +1764,8 @@ namespace CustomerProgram
                 // Only the first channel (Item[0]) is analysed for INL/DNL.
                 DAC_Static_DSP(fullPinsData.Item[0], dacBit, samplePerStep, vrefVoltage, out SiteDouble INLs, out SiteDouble DNLs, skipLines);
 
-                sys.Result.TestLimit(DNLs, 0, 0, 0, "");
-                sys.Result.TestLimit(INLs, 0, 0, 0, "");
+                Site.Result.TestLimit(DNLs, 0, 0, 0, "");
+                Site.Result.TestLimit(INLs, 0, 0, 0, "");
                 if (Current.SitesInfo.ActiveSites.Count == 0)
                 { return TEST.PASS; }
                 #endregion
@@ -1867,10 +1866,10 @@ namespace CustomerProgram
 
                         // Still inside the j loop, so every scanned sample is logged until the
                         // break.
-                        sys.Result.Message("captured value:" + capturedData.SiteArrayValue[i.Index][j]);
+                        Site.Result.Message("captured value:" + capturedData.SiteArrayValue[i.Index][j]);
                     }
                 }
-                sys.Result.TestLimit(fullPinsData, 0, 0, 0, "");
+                Site.Result.TestLimit(fullPinsData, 0, 0, 0, "");
                 #endregion
 
                 return TEST.PASS;
@@ -1964,7 +1963,7 @@ namespace CustomerProgram
                         }
                     }
                 }
-                sys.Result.TestLimit(fullPinsData, 0, 0, 0, "");
+                Site.Result.TestLimit(fullPinsData, 0, 0, 0, "");
                 #endregion
 
                 return TEST.PASS;
@@ -2111,7 +2110,7 @@ namespace CustomerProgram
                     if (INLafterSelect.Data[i - 1] - INLafterSelect.Data[i] > 0)
                     {
                         INLafterSelect.Data[i] = dacIdealWave.Data[i]; // Replace the previous one
-                        sys.Result.Message("step " + i.ToString() + ": " + "Replace with ideal point.");
+                        Site.Result.Message("step " + i.ToString() + ": " + "Replace with ideal point.");
                     }
                 }
                 // INL error per code in volts; it is divided by lsb below to express it in LSB.
