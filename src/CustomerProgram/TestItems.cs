@@ -288,8 +288,8 @@ namespace CustomerProgram
         /// </summary>
         /// <param name="patternName">Pattern名</param>
         /// <param name="patResult">用于记录Pattern执行结果，True：Pass False：Fail</param>
-        /// <param name="printFailVactors">是否打印Fail向量信息</param>
-        private void RunPattern(string patternName, out SiteDouble patResult, bool printFailVactors = false, long printMaxLine = 0)
+        /// <param name="printFailVectors">是否打印Fail向量信息</param>
+        private void RunPattern(string patternName, out SiteDouble patResult, bool printFailVectors = false, long printMaxLine = 0)
         {
             // A new result is created first, so patResult is never null.
             patResult = new SiteDouble();
@@ -299,7 +299,7 @@ namespace CustomerProgram
                 Ins.IO.Digital.Patterns(patternName).Run();
                 // The result is read only after the pattern halts; after 30 s the wait gives up.
                 Ins.IO.Digital.Patterns(patternName).HaltWait(30000);
-                Ins.IO.Digital.Patterns(patternName).GetResult(ref patResult, printFailVactors, printMaxLine);
+                Ins.IO.Digital.Patterns(patternName).GetResult(ref patResult, printFailVectors, printMaxLine);
             }
             catch (Exception ex)
             {
